@@ -173,10 +173,9 @@ namespace MCU_Firmware_Update
             foreach (string com in ports)
             {
                 Console.WriteLine(com);
-                // Listing stops at the first name that does not start with "com". Names after it
-                // are not shown.
+                // A name that does not start with "com" is skipped. Names after it are still shown.
                 if (!com.ToLower().StartsWith("com"))
-                    break;
+                    continue;
                 MenuItem menuitem = new MenuItem();
                 menuitem.Width = 120;
                 menuitem.Click += ComPortMenu_Onclick;
@@ -684,8 +683,7 @@ namespace MCU_Firmware_Update
             }
 
             Console.Write("Enter COM port value (Default: {0}): ", defaultPortName);
-            // The default is returned whatever it is. No console input is read here.
-            string portName = defaultPortName;
+            string portName = Console.ReadLine();
             if (portName == "" || !(portName.ToLower()).StartsWith("com"))
             {
                 portName = defaultPortName;
