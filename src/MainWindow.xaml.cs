@@ -155,7 +155,7 @@ namespace MCU_Firmware_Update
             Menuitem.Header = "";
             Menuitem.Name = "SerialPortItem";
             Menuitem.Icon = new Image { Source = new BitmapImage(new Uri(
-                " / " + typeof(MainWindow).Assembly.GetName().Name + ";component/draw/DownIcon.png",
+                "/" + typeof(MainWindow).Assembly.GetName().Name + ";component/draw/DownIcon.png",
                  UriKind.Relative)) };
             //Remove duplicate
             List<string> NewPorts = new List<string>();
@@ -223,10 +223,12 @@ namespace MCU_Firmware_Update
                 {
                     _serialPort.Open();
                 }
-                catch(IOException error)
+                catch(Exception error) when (error is IOException || error is UnauthorizedAccessException)
                 {
                     Console.WriteLine(error.Message);
                     _serialPort.Dispose();
+                    CheckBT.IsEnabled = false;
+                    return;
                 }
                 
                 SerialPortMenu.Tag = _serialPort.PortName.ToLower();
@@ -254,10 +256,9 @@ namespace MCU_Firmware_Update
             // fire after only part of it. Anything other than exactly 268 bytes read at once is
             // dropped without a resend.
             Thread.Sleep(100);                        
-            byte[] data = new byte[sp.BytesToRead];            
+            byte[] data = new byte[Math.Min(sp.BytesToRead, 268)];            
             tmpbuff = 0;
-            sp.Read(Tempbuffer, tmpbuff, data.Length);
-            tmpbuff += data.Length;
+            tmpbuff += sp.Read(Tempbuffer, tmpbuff, data.Length);
             if (tmpbuff != 268)
                 return;
             if (tmpbuff == 268) 
@@ -376,11 +377,11 @@ namespace MCU_Firmware_Update
             TmpSendData[6] = (byte)0x00;
             TmpSendData[7] = (byte)0x00;
             TmpSendData[8] = (byte)0x00;
-            // Frame 0 always copies the first 256 bytes of the file, so the file must hold at
-            // least 256 bytes.
+            // Frame 0 copies the first 256 bytes of the file. A shorter file is padded with 0xFF,
+            // as the last data frame is in MiddleCmd.
             for (int kk = 0; kk < 256; kk++)
             {                
-                    TmpSendData[kk + 9] = McuBinFile[kk];
+                    TmpSendData[kk + 9] = (kk < McuBinFile.Length) ? McuBinFile[kk] : (byte)0xFF;
             }
             CheckSum = 0;
             for (int i = 0; i < 265; i++)
