@@ -38,7 +38,7 @@ namespace MCU_Firmware_Update
 
         /// <summary>
         /// These are the Windows WM_DEVICECHANGE message and its DBT_ event codes. Only
-        /// DBT_DEVNODES_CHANGED is acted on in DeveiceChanged.
+        /// DBT_DEVNODES_CHANGED is acted on in DeviceChanged.
         /// </summary>
         public const int WM_DEVICECHANGE = 0x219; // 裝置改變
         public const int DBT_DEVICEARRIVAL = 0x8000; // 裝置到達事件。
@@ -95,12 +95,12 @@ namespace MCU_Firmware_Update
             InitializeComponent();                        
         }
         /***************************************************************************
-        *  函數名稱：DeveiceChanged
+        *  函數名稱：DeviceChanged
         *  功能描述：裝置變更事件
         *  輸入參數：無
         *  返回值  : 無
         ***************************************************************************/
-        private IntPtr DeveiceChanged(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        private IntPtr DeviceChanged(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             // The port list is refreshed on every window message. The menu is rebuilt only on
             // DBT_DEVNODES_CHANGED.
@@ -132,7 +132,7 @@ namespace MCU_Firmware_Update
             {
                 // The hook needs the window handle, which exists only once the window is loaded.
                 // This is why it is added here and not in the constructor.
-                source.AddHook(DeveiceChanged);
+                source.AddHook(DeviceChanged);
             }
             Progress.Value = 0;
             ShowComportMenu();
