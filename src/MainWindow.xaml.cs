@@ -109,12 +109,12 @@ namespace MCU_Firmware_Update
             {
                 switch (wParam.ToInt32())
                 {
-                    case 7: //DBT_DEVNODES_CHANGED:
+                    case DBT_DEVNODES_CHANGED:
                         ShowComportMenu();
                         break;
-                    case 0x8000: //DBT_DEVICEARRIVAL:
+                    case DBT_DEVICEARRIVAL:
                         break;
-                    case 0X8004: // Device Remove Complete                           
+                    case DBT_DEVICEREMOVECOMPLETE:
                         break;
                     default:
                         break;
