@@ -67,7 +67,7 @@ namespace MCU_Firmware_Update
         /// </summary>
         private byte ReCount = 0;
         private byte CheckSum = 0x00;
-        private int tmpbuff = 0;
+        private int ReadLength = 0;
         private static string BINFileName = "";
 
         private UPD_Stat mUPD_Stat = UPD_Stat.Stop;
@@ -257,15 +257,15 @@ namespace MCU_Firmware_Update
             // dropped without a resend.
             Thread.Sleep(100);                        
             byte[] data = new byte[Math.Min(sp.BytesToRead, 268)];            
-            tmpbuff = 0;
-            tmpbuff += sp.Read(Tempbuffer, tmpbuff, data.Length);
-            if (tmpbuff != 268)
+            ReadLength = 0;
+            ReadLength += sp.Read(Tempbuffer, ReadLength, data.Length);
+            if (ReadLength != 268)
                 return;
-            if (tmpbuff == 268) 
+            if (ReadLength == 268) 
             {                
                 if (Tempbuffer[266] != 13 || Tempbuffer[267] != 10)
                 {                    
-                    tmpbuff = 0;                    
+                    ReadLength = 0;                    
                     sp.DiscardInBuffer();
                     Array.Clear(Tempbuffer, 0, 268);
                     return;
@@ -276,31 +276,31 @@ namespace MCU_Firmware_Update
             // without the 0x3E start byte is discarded.
             if ((Tempbuffer[0] != 0x3E))
             {                
-                tmpbuff = 0;
+                ReadLength = 0;
                 sp.DiscardInBuffer();
                 Array.Clear(Tempbuffer, 0, 268);
                 return;
             }
-            if ((Tempbuffer[tmpbuff - 2] != 13) && (Tempbuffer[tmpbuff - 1] != 10))
+            if ((Tempbuffer[ReadLength - 2] != 13) && (Tempbuffer[ReadLength - 1] != 10))
             {
-                tmpbuff = 0;
+                ReadLength = 0;
                 sp.DiscardInBuffer();
                 Array.Clear(Tempbuffer, 0, 268);
                 return;
             }
-            if ((tmpbuff == 268) && (Tempbuffer[0] == 0x3E) && (Tempbuffer[tmpbuff - 2] != 13) && (Tempbuffer[tmpbuff - 1] != 10))
+            if ((ReadLength == 268) && (Tempbuffer[0] == 0x3E) && (Tempbuffer[ReadLength - 2] != 13) && (Tempbuffer[ReadLength - 1] != 10))
             {
-                tmpbuff = 0;
+                ReadLength = 0;
                 sp.DiscardInBuffer();
                 Array.Clear(Tempbuffer, 0, 268);
                 return;
             }
-            buffer = new byte[tmpbuff];
-            for (int i = 0; i < tmpbuff; i++)//寫入讀取到的資料到buffer
+            buffer = new byte[ReadLength];
+            for (int i = 0; i < ReadLength; i++)//寫入讀取到的資料到buffer
             {
                 buffer[i] = Tempbuffer[i];
             }
-            tmpbuff = 0;
+            ReadLength = 0;
             string str = "";
 
             for (int i = 0; i < buffer.Length; i++)
