@@ -406,9 +406,9 @@ namespace MCU_Firmware_Update
             // The step number travels big-endian in bytes 5 to 8. The MCU's reply must echo the
             // step of the last frame sent, or the frame is resent instead of advancing.
             Int32 Step = (buffer[5] << 24) | (buffer[6] << 16) | (buffer[7] << 8) | buffer[8];
-            Int32 TempSTep = (TmpSendData[5] << 24) | (TmpSendData[6] << 16) | (TmpSendData[7] << 8) | TmpSendData[8];
+            Int32 SentStep = (TmpSendData[5] << 24) | (TmpSendData[6] << 16) | (TmpSendData[7] << 8) | TmpSendData[8];
 
-            if(TempSTep == Step)
+            if(SentStep == Step)
             {
                 // A matched step clears the retry counter, so the three-resend limit applies per
                 // frame, not to the whole transfer.
