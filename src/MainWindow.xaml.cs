@@ -148,13 +148,13 @@ namespace MCU_Firmware_Update
             SerialPortMenu.Items.Clear();
             SerialPortMenu.Tag = "";
             //先建立一個Menu Item並加到menu
-            MenuItem Menuitem = new MenuItem();
-            Menuitem.BorderBrush = Brushes.Black;
-            Menuitem.Width = 98;
-            Menuitem.Height = 25;
-            Menuitem.Header = "";
-            Menuitem.Name = "SerialPortItem";
-            Menuitem.Icon = new Image { Source = new BitmapImage(new Uri(
+            MenuItem serialPortItem = new MenuItem();
+            serialPortItem.BorderBrush = Brushes.Black;
+            serialPortItem.Width = 98;
+            serialPortItem.Height = 25;
+            serialPortItem.Header = "";
+            serialPortItem.Name = "SerialPortItem";
+            serialPortItem.Icon = new Image { Source = new BitmapImage(new Uri(
                 "/" + typeof(MainWindow).Assembly.GetName().Name + ";component/draw/DownIcon.png",
                  UriKind.Relative)) };
             //Remove duplicate
@@ -180,11 +180,11 @@ namespace MCU_Firmware_Update
                 menuitem.Width = 120;
                 menuitem.Click += ComPortMenu_Onclick;
                 menuitem.Header = com;
-                Menuitem.Items.Add(menuitem);
+                serialPortItem.Items.Add(menuitem);
             }
             // The menu always holds this single top item. ComPortMenu_Onclick reads it back with
             // GetItemAt(0) to show the chosen port.
-            SerialPortMenu.Items.Add(Menuitem);
+            SerialPortMenu.Items.Add(serialPortItem);
         }
         /***************************************************************************
         *  函數名稱：ComPortMenu_Onclick
@@ -196,8 +196,8 @@ namespace MCU_Firmware_Update
         {
             MenuItem item = (MenuItem)sender;
             // Index 0 is the only top-level item that ShowComportMenu creates.
-            MenuItem MenuItem = (MenuItem)SerialPortMenu.Items.GetItemAt(0);
-            MenuItem.Header = item.Header;
+            MenuItem serialPortItem = (MenuItem)SerialPortMenu.Items.GetItemAt(0);
+            serialPortItem.Header = item.Header;
             if (_serialPort != null)
             {
                 // The previous port is released before a new one is created, so the same COM port
