@@ -204,18 +204,15 @@ namespace MCU_Firmware_Update
                 // is not opened twice.
                 _serialPort.Dispose();
             }
-            StringComparer stringComparer = StringComparer.OrdinalIgnoreCase;
             _serialPort = new SerialPort(item.Header.ToString());
             if (_serialPort.PortName.ToLower().StartsWith("com"))
             {
-                _serialPort.PortName = _serialPort.PortName;
                 // These settings are fixed at 115200 baud, 8 data bits, no parity and one stop
                 // bit. They must match the MCU.
                 _serialPort.BaudRate = 115200;
                 _serialPort.Parity = Parity.None;
                 _serialPort.DataBits = 8;
                 _serialPort.StopBits = StopBits.One;
-                _serialPort.Handshake = _serialPort.Handshake;
                 // The handler is attached before Open so that no reply is missed after the port
                 // opens.
                 _serialPort.DataReceived += new SerialDataReceivedEventHandler(OnDataReceived);
@@ -256,9 +253,8 @@ namespace MCU_Firmware_Update
             // fire after only part of it. Anything other than exactly 268 bytes read at once is
             // dropped without a resend.
             Thread.Sleep(100);                        
-            byte[] data = new byte[Math.Min(sp.BytesToRead, 268)];            
             ReadLength = 0;
-            ReadLength += sp.Read(Tempbuffer, ReadLength, data.Length);
+            ReadLength += sp.Read(Tempbuffer, ReadLength, Math.Min(sp.BytesToRead, 268));
             if (ReadLength != 268)
                 return;
             if (ReadLength == 268) 
@@ -582,7 +578,6 @@ namespace MCU_Firmware_Update
             bool? result = openFileDialog.ShowDialog();
             if (result == true)
             { // Handle the selected file path
-                string filePath = openFileDialog.FileName;
                 FilePathTB.Text = openFileDialog.FileName;
                 BINFileName = openFileDialog.SafeFileName;
                 if (SerialPortMenu != null)
