@@ -369,10 +369,10 @@ namespace MCU_Firmware_Update
             TmpSendData[2] = 0x0C;
             TmpSendData[3] = (byte)'B';
             TmpSendData[4] = (byte)'2';
-            TmpSendData[5] = (byte)0x00; //Step$
-            TmpSendData[6] = (byte)0x00;
-            TmpSendData[7] = (byte)0x00;
-            TmpSendData[8] = (byte)0x00;
+            TmpSendData[5] = 0x00; //Step$
+            TmpSendData[6] = 0x00;
+            TmpSendData[7] = 0x00;
+            TmpSendData[8] = 0x00;
             // Frame 0 copies the first 256 bytes of the file. A shorter file is padded with 0xFF,
             // as the last data frame is in MiddleCmd.
             for (int kk = 0; kk < 256; kk++)
@@ -415,7 +415,7 @@ namespace MCU_Firmware_Update
                 this.Dispatcher.Invoke(() =>
                 {
                     // 執行緒安全的進行 UI 操作
-                    Progress.Value = ((float)Step / (float)TotalStep) * 100;
+                    Progress.Value = ((float)Step / TotalStep) * 100;
                 });
                 // Once every data frame has been acknowledged, the end frame ('C','3', step 0,
                 // payload all 0xFF) goes out. Its acknowledgement ends the update in
@@ -429,14 +429,14 @@ namespace MCU_Firmware_Update
                     data1[2] = 0x0C;
                     data1[3] = (byte)'C';
                     data1[4] = (byte)'3';
-                    data1[5] = (byte)0x00; //Step$
-                    data1[6] = (byte)0x00;
-                    data1[7] = (byte)0x00;
-                    data1[8] = (byte)0x00;
+                    data1[5] = 0x00; //Step$
+                    data1[6] = 0x00;
+                    data1[7] = 0x00;
+                    data1[8] = 0x00;
 
                     for (int j = 9; j < 265; j++)
                     {
-                        data1[j] = (byte)0xFF;
+                        data1[j] = 0xFF;
                     }                   
                     CheckSum = 0x00;
                     for (int j = 0; j < data1.Length - 3; j++)
@@ -467,10 +467,10 @@ namespace MCU_Firmware_Update
                     data1[2] = 0x0C;
                     data1[3] = (byte)'B';
                     data1[4] = (byte)'2';
-                    data1[5] = (byte)0x00; //Step$
-                    data1[6] = (byte)0x00;
-                    data1[7] = (byte)0x00;
-                    data1[8] = (byte)0x00;
+                    data1[5] = 0x00; //Step$
+                    data1[6] = 0x00;
+                    data1[7] = 0x00;
+                    data1[8] = 0x00;
 
                     int len = 256;
                     if ((TotalStep - Step) == 1)
@@ -488,7 +488,7 @@ namespace MCU_Firmware_Update
                         }
                         for (int i = 0; i < (256 - len); i++)
                         {
-                           data1[9 + len + i] = (byte)0xFF;
+                           data1[9 + len + i] = 0xFF;
                         }
                     }
                     else if ((TotalStep - Step) != 1)
@@ -630,13 +630,13 @@ namespace MCU_Firmware_Update
                 TmpSendData[2] = 0x0C;
                 TmpSendData[3] = (byte)'A';
                 TmpSendData[4] = (byte)'1';
-                TmpSendData[5] = (byte)0x00; //Step$
-                TmpSendData[6] = (byte)0x00;
-                TmpSendData[7] = (byte)0x00;
-                TmpSendData[8] = (byte)0x00;
+                TmpSendData[5] = 0x00; //Step$
+                TmpSendData[6] = 0x00;
+                TmpSendData[7] = 0x00;
+                TmpSendData[8] = 0x00;
 
                 for (int k = 9; k < 265; k++)            
-                    TmpSendData[k] = (byte)0xFF;
+                    TmpSendData[k] = 0xFF;
                 // The checksum is the byte sum of bytes 0 to 264, wrapping modulo 256. For this
                 // start frame: 0x23+0x01+0x0C+0x41+0x31 = 162, and 256 × 0xFF = 65280, which is 0
                 // modulo 256. So byte 265 is 0xA2.
