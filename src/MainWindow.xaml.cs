@@ -253,8 +253,7 @@ namespace MCU_Firmware_Update
             // fire after only part of it. Anything other than exactly 268 bytes read at once is
             // dropped without a resend.
             Thread.Sleep(100);                        
-            ReadLength = 0;
-            ReadLength += sp.Read(Tempbuffer, ReadLength, Math.Min(sp.BytesToRead, 268));
+            ReadLength = sp.Read(Tempbuffer, 0, Math.Min(sp.BytesToRead, 268));
             if (ReadLength != 268)
                 return;
             if (ReadLength == 268) 
